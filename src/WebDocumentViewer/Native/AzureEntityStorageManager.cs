@@ -301,7 +301,7 @@ namespace DevExpress.XtraReports.Web.Azure.WebDocumentViewer.Native {
         public void UpdateDocumentLastAccessTime(string id) {
             string updateDocumentLastAccessTimeMethodName = "UpdateDocumentLastAccessTime";
             string logFaultMessage = string.Format("{0}. No {1} with the following ID are currently being generated: '{2}'", updateDocumentLastAccessTimeMethodName, "documents", id);
-            var entity = UpdateTableEntityLastAccessTime<DocumentTableEntity>(DocumentTable, id, logFaultMessage);
+            var entity = UpdateTableEntityLastAccessTime<DocumentTableEntity>(DocumentTable, id, "generated", logFaultMessage);
             if(entity == null) {
                 return;
             }
@@ -314,7 +314,7 @@ namespace DevExpress.XtraReports.Web.Azure.WebDocumentViewer.Native {
         public void UpdateReportLastAccessTime(string id) {
             string UpdateReportLastAccessTimeMethodName = "UpdateReportLastAccessTime";
             string logFaultMessage = string.Format("{0}. No {1} with the following ID are currently being generated: '{2}'", UpdateReportLastAccessTimeMethodName, "reports", id);
-            var entity = UpdateTableEntityLastAccessTime<ReportTableEntity>(ReportTable, id, logFaultMessage);
+            var entity = UpdateTableEntityLastAccessTime<ReportTableEntity>(ReportTable, id, ReportTableEntity.ReportTableEntityRowKey, logFaultMessage);
             if (entity == null) {
                 return;
             }
@@ -326,12 +326,12 @@ namespace DevExpress.XtraReports.Web.Azure.WebDocumentViewer.Native {
         /// Returns null when no matching row exists or when the lookup throws a WebException, which
         /// is logged with the given message. Other exceptions propagate.
         /// </summary>
-        T UpdateTableEntityLastAccessTime<T>(CloudTable table, string id, string logFaultMessage) where T : TableEntity {
-            var tableOperation = TableOperation.Retrieve<T>(id, "generated");
+        T UpdateTableEntityLastAccessTime<T>(CloudTable table, string id, string rowKey, string logFaultMessage) where T : TableEntity {
+            var tableOperation = TableOperation.Retrieve<T>(id, rowKey);
             T metadata;
             TableResult resultOperation;
             try {
-                resultOperation = DocumentTable.Execute(tableOperation);
+                resultOperation = table.Execute(tableOperation);
                 metadata = resultOperation.Result as T;
             } catch(WebException e) {
                 Logger.Error(e, logFaultMessage);

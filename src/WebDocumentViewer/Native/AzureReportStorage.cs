@@ -1,5 +1,6 @@
 namespace DevExpress.XtraReports.Web.Azure.WebDocumentViewer.Native {
 	using System;
+	using System.Linq;
 	using DevExpress.XtraReports.Web.WebDocumentViewer.Native;
 	using DevExpress.XtraReports.Web.WebDocumentViewer.Native.Services;
 
@@ -13,7 +14,8 @@ namespace DevExpress.XtraReports.Web.Azure.WebDocumentViewer.Native {
 			this.entityStorageManager = entityStorageManager;
 		}
 		public void Clear(TimeSpan timeToLive) {
-			entityStorageManager.ClearReports(timeToLive);
+			// ClearReports is lazy: the rows are deleted only as its result is enumerated.
+			entityStorageManager.ClearReports(timeToLive).ToList();
 		}
 		public ReportInfo Get(string id) {
 			return entityStorageManager.LoadReport(id);
