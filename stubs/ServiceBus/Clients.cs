@@ -112,16 +112,15 @@ namespace Microsoft.ServiceBus.Messaging {
 
     public class MessageSession {
         readonly MessageEntity entity;
+        readonly string sessionId;
 
         internal MessageSession(MessageEntity entity, string sessionId) {
             this.entity = entity;
-            SessionId = sessionId;
+            this.sessionId = sessionId;
         }
 
-        public string SessionId { get; private set; }
-
         public BrokeredMessage Receive(TimeSpan serverWaitTime) {
-            return entity.Dequeue(SessionId, serverWaitTime);
+            return entity.Dequeue(sessionId, serverWaitTime);
         }
 
         public void Close() { }
@@ -160,40 +159,38 @@ namespace Microsoft.ServiceBus.Messaging {
 
     public class QueueClient {
         readonly Broker broker;
+        readonly string path;
 
         internal QueueClient(Broker broker, string path) {
             this.broker = broker;
-            Path = path;
+            this.path = path;
         }
 
-        public string Path { get; private set; }
-
         public void Send(BrokeredMessage message) {
-            broker.GetQueue(Path).Enqueue(message);
+            broker.GetQueue(path).Enqueue(message);
         }
 
         /// <summary>
         /// The session is accepted at once, even while it has no messages: Receive waits for them.
         /// </summary>
         public MessageSession AcceptMessageSession(string sessionId, TimeSpan serverWaitTime) {
-            return MessageSession.Accept(broker.GetQueue(Path), sessionId);
+            return MessageSession.Accept(broker.GetQueue(path), sessionId);
         }
     }
 
     public class TopicClient {
         readonly Broker broker;
+        readonly string path;
 
         internal TopicClient(Broker broker, string path) {
             this.broker = broker;
-            Path = path;
+            this.path = path;
         }
-
-        public string Path { get; private set; }
 
         public void Send(BrokeredMessage message) {
             List<MessageEntity> subscriptions;
             lock(broker) {
-                subscriptions = broker.GetTopic(Path).Values.ToList();
+                subscriptions = broker.GetTopic(path).Values.ToList();
             }
             foreach(var subscription in subscriptions) {
                 subscription.Enqueue(message.Clone());
@@ -203,20 +200,19 @@ namespace Microsoft.ServiceBus.Messaging {
 
     public class SubscriptionClient {
         readonly Broker broker;
+        readonly string topicPath;
+        readonly string name;
 
         internal SubscriptionClient(Broker broker, string topicPath, string name) {
             this.broker = broker;
-            TopicPath = topicPath;
-            Name = name;
+            this.topicPath = topicPath;
+            this.name = name;
         }
-
-        public string TopicPath { get; private set; }
-        public string Name { get; private set; }
 
         public MessageSession AcceptMessageSession(string sessionId, TimeSpan serverWaitTime) {
             MessageEntity subscription;
             lock(broker) {
-                subscription = broker.GetTopic(TopicPath)[Name];
+                subscription = broker.GetTopic(topicPath)[name];
             }
             return MessageSession.Accept(subscription, sessionId);
         }
