@@ -116,6 +116,7 @@ namespace ReportingAzure.Tests {
             };
             documents.SetMetadata(id, Json(new DocumentMetadata { Finished = true, DocumentDetails = details }));
             var metadata = ReadMetadata(documents, id);
+            Assert.True(metadata.Finished);
             Assert.Equal(3, metadata.DocumentDetails.PageCount);
             Assert.True(metadata.DocumentDetails.DrillDownKeys["0,1"]);
             Assert.Single(metadata.DocumentDetails.SortingState["band"]);

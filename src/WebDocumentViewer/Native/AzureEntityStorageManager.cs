@@ -251,7 +251,8 @@ namespace DevExpress.XtraReports.Web.Azure.WebDocumentViewer.Native {
                 HasEditingFields = metadata.HasEditingFields,
                 CanPerformContinuousExport = metadata.CanPerformContinuousExport
             };
-            return new DocumentMetadata() { DocumentDetails = generatedDocumentDetails };
+            // Without a fault, a "generated" row is written only for a finished document.
+            return new DocumentMetadata() { Finished = true, DocumentDetails = generatedDocumentDetails };
         }
         /// <summary>
         /// This is a lazy iterator, so nothing is queried or deleted until the caller enumerates
