@@ -7,7 +7,7 @@ set -euo pipefail
 cd "$(dirname "$0")"
 azurite_up() { (exec 3<>/dev/tcp/127.0.0.1/10000 && exec 4<>/dev/tcp/127.0.0.1/10002) 2>/dev/null; }
 if ! azurite_up; then
-  NODE_OPTIONS="--require $PWD/azurite-no-content.js" azurite --silent --inMemoryPersistence --blobHost 127.0.0.1 --queueHost 127.0.0.1 --tableHost 127.0.0.1 --blobKeepAliveTimeout 300 --queueKeepAliveTimeout 300 --tableKeepAliveTimeout 300 > "${TMPDIR:-/tmp}/azurite.log" 2>&1 &
+  NODE_OPTIONS="--require $PWD/azurite-no-content.js" azurite --silent --inMemoryPersistence --blobHost 127.0.0.1 --queueHost 127.0.0.1 --tableHost 127.0.0.1 --blobKeepAliveTimeout 300 --tableKeepAliveTimeout 300 > "${TMPDIR:-/tmp}/azurite.log" 2>&1 &
   for _ in $(seq 60); do azurite_up && break; sleep 1; done
 fi
 case "${1:-test}" in
