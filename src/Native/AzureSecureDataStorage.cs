@@ -49,7 +49,7 @@ namespace DevExpress.XtraReports.Web.Azure.Native {
 		}
 		public string Unprotect(string protectedEntity) {
 			// The id is used as the partition key.
-			var find = TableOperation.Retrieve<SecureDataTableEntity>(protectedEntity, "secureReportEnity");
+			var find = TableOperation.Retrieve<SecureDataTableEntity>(protectedEntity, SecureDataTableEntity.SecureDataTableEntityRowKey);
 			var findResults = SecureDataTable.Execute(find);
 			// An unknown or already cleared id throws instead of returning null.
 			if(findResults.Result == null) {

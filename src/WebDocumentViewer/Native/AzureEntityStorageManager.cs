@@ -166,7 +166,7 @@ namespace DevExpress.XtraReports.Web.Azure.WebDocumentViewer.Native {
                 throw new ArgumentNullException("id");
             }
             // Removes only the table row. The layout in file storage is not touched here.
-            var tableOperation = TableOperation.Retrieve(id, "report");
+            var tableOperation = TableOperation.Retrieve(id, ReportTableEntity.ReportTableEntityRowKey);
             var result = ReportTable.Execute(tableOperation);
             if (result.Result != null)
             {
@@ -183,7 +183,7 @@ namespace DevExpress.XtraReports.Web.Azure.WebDocumentViewer.Native {
             return true;
         }
         public ReportInfo LoadReport(string id) {
-            TableOperation operation = TableOperation.Retrieve<ReportTableEntity>(id, "report");
+            TableOperation operation = TableOperation.Retrieve<ReportTableEntity>(id, ReportTableEntity.ReportTableEntityRowKey);
             TableResult resultOperation = ReportTable.Execute(operation);
             if (resultOperation == null || resultOperation.Result == null) {
                 throw new ArgumentException(string.Format(NoReportFaultMessage, id));
