@@ -75,11 +75,11 @@ namespace DevExpress.XtraReports.Web.Azure.WebDocumentViewer.Native {
             if(documentMetadata.DocumentDetails != null && documentMetadata.DocumentDetails.SortingState != null) {
                 sortingState = JsonSerializer.Stringify(documentMetadata.DocumentDetails.SortingState);
             }
-            bool canPerformMergedExport = false;
+            bool canPerformContinuousExport = false;
             int pageCount = 0;
             bool hasEditingFields = false;
             if(documentMetadata.DocumentDetails != null) {
-                canPerformMergedExport = documentMetadata.DocumentDetails.CanPerformContinuousExport;
+                canPerformContinuousExport = documentMetadata.DocumentDetails.CanPerformContinuousExport;
                 pageCount = documentMetadata.DocumentDetails.PageCount;
                 hasEditingFields = documentMetadata.DocumentDetails.HasEditingFields;
             }
@@ -91,7 +91,7 @@ namespace DevExpress.XtraReports.Web.Azure.WebDocumentViewer.Native {
                 SortingState = sortingState,
                 PageCount = pageCount,
                 HasEditingFields = hasEditingFields,
-                CanPerformContinuousExport = canPerformMergedExport,
+                CanPerformContinuousExport = canPerformContinuousExport,
                 FaultMessage = documentMetadata.FaultMessage
             };
             try {
@@ -302,7 +302,7 @@ namespace DevExpress.XtraReports.Web.Azure.WebDocumentViewer.Native {
         public void UpdateDocumentLastAccessTime(string id) {
             string updateDocumentLastAccessTimeMethodName = "UpdateDocumentLastAccessTime";
             string logFaultMessage = string.Format("{0}. No {1} with the following ID are currently being generated: '{2}'", updateDocumentLastAccessTimeMethodName, "documents", id);
-            var entity = UpdateTableEntityLastAccessTime<DocumentTableEntity>(DocumentTable, id, "generated", logFaultMessage);
+            var entity = RetrieveTableEntity<DocumentTableEntity>(DocumentTable, id, "generated", logFaultMessage);
             if(entity == null) {
                 return;
             }
@@ -315,7 +315,7 @@ namespace DevExpress.XtraReports.Web.Azure.WebDocumentViewer.Native {
         public void UpdateReportLastAccessTime(string id) {
             string UpdateReportLastAccessTimeMethodName = "UpdateReportLastAccessTime";
             string logFaultMessage = string.Format("{0}. No {1} with the following ID are currently being generated: '{2}'", UpdateReportLastAccessTimeMethodName, "reports", id);
-            var entity = UpdateTableEntityLastAccessTime<ReportTableEntity>(ReportTable, id, ReportTableEntity.ReportTableEntityRowKey, logFaultMessage);
+            var entity = RetrieveTableEntity<ReportTableEntity>(ReportTable, id, ReportTableEntity.ReportTableEntityRowKey, logFaultMessage);
             if (entity == null) {
                 return;
             }
@@ -327,18 +327,18 @@ namespace DevExpress.XtraReports.Web.Azure.WebDocumentViewer.Native {
         /// Returns null when no matching row exists or when the lookup throws a WebException, which
         /// is logged with the given message. Other exceptions propagate.
         /// </summary>
-        T UpdateTableEntityLastAccessTime<T>(CloudTable table, string id, string rowKey, string logFaultMessage) where T : TableEntity {
+        T RetrieveTableEntity<T>(CloudTable table, string id, string rowKey, string logFaultMessage) where T : TableEntity {
             var tableOperation = TableOperation.Retrieve<T>(id, rowKey);
-            T metadata;
+            T entity;
             TableResult resultOperation;
             try {
                 resultOperation = table.Execute(tableOperation);
-                metadata = resultOperation.Result as T;
+                entity = resultOperation.Result as T;
             } catch(WebException e) {
                 Logger.Error(e, logFaultMessage);
                 return null;
             }
-            return metadata;
+            return entity;
         }
     }
 }
