@@ -135,10 +135,8 @@ namespace DevExpress.XtraReports.Web.Azure.WebDocumentViewer.Native {
             ReportTableEntity entity = new ReportTableEntity(id) {
                 ReportUrl = reportUrl
             };
-            {
-                TableOperation operation = TableOperation.Insert(entity);
-                ReportTable.Execute(operation);
-            }
+            TableOperation operation = TableOperation.Insert(entity);
+            ReportTable.Execute(operation);
         }
         public bool TryRemoveDocument(string id) {
             if(string.IsNullOrEmpty(id)) {
@@ -300,8 +298,7 @@ namespace DevExpress.XtraReports.Web.Azure.WebDocumentViewer.Native {
         /// update silently.
         /// </summary>
         public void UpdateDocumentLastAccessTime(string id) {
-            string updateDocumentLastAccessTimeMethodName = "UpdateDocumentLastAccessTime";
-            string logFaultMessage = string.Format("{0}. No {1} with the following ID are currently being generated: '{2}'", updateDocumentLastAccessTimeMethodName, "documents", id);
+            string logFaultMessage = "UpdateDocumentLastAccessTime. " + string.Format(TableOperationNotFoundFormatFaultMessage, "documents", id);
             var entity = RetrieveTableEntity<DocumentTableEntity>(DocumentTable, id, "generated", logFaultMessage);
             if(entity == null) {
                 return;
@@ -313,8 +310,7 @@ namespace DevExpress.XtraReports.Web.Azure.WebDocumentViewer.Native {
             DocumentTable.Execute(insertOrMergeOperation);
         }
         public void UpdateReportLastAccessTime(string id) {
-            string UpdateReportLastAccessTimeMethodName = "UpdateReportLastAccessTime";
-            string logFaultMessage = string.Format("{0}. No {1} with the following ID are currently being generated: '{2}'", UpdateReportLastAccessTimeMethodName, "reports", id);
+            string logFaultMessage = "UpdateReportLastAccessTime. " + string.Format(TableOperationNotFoundFormatFaultMessage, "reports", id);
             var entity = RetrieveTableEntity<ReportTableEntity>(ReportTable, id, ReportTableEntity.ReportTableEntityRowKey, logFaultMessage);
             if (entity == null) {
                 return;
