@@ -92,26 +92,26 @@ namespace DevExpress.XtraReports.Web.Azure.WebDocumentViewer {
         /// The Try methods return false instead of throwing when nothing is stored under the given
         /// key.
         /// </summary>
-        Boolean TryGetPage(String documentId, Int32 pageIndex, Stream stream);
+        bool TryGetPage(string documentId, int pageIndex, Stream stream);
         /// <summary>
         /// Pages are written to the given streams in order, so a stream's position in the sequence
         /// gives the page index.
         /// </summary>
-        Boolean TryGetAllPages(String documentId, IEnumerable<Stream> streams);
-        void SavePage(String documentId, Int32 pageIndex, Stream stream);
-        void SaveAllPages(String documentId, IEnumerable<Stream> streams);
-        void DeleteDocument(String documentId);
-        void UpdateDocumentLastAccessTime(String documentId);
+        bool TryGetAllPages(string documentId, IEnumerable<Stream> streams);
+        void SavePage(string documentId, int pageIndex, Stream stream);
+        void SaveAllPages(string documentId, IEnumerable<Stream> streams);
+        void DeleteDocument(string documentId);
+        void UpdateDocumentLastAccessTime(string documentId);
         void ClearDocuments(TimeSpan timeToLive);
-        bool TryGetReport(String reportId, Stream stream);
-        void SaveReport(String reportId, Stream stream);
-        void DeleteReport(String reportId);
-        void UpdateReportLastAccessTime(String reportId);
+        bool TryGetReport(string reportId, Stream stream);
+        void SaveReport(string reportId, Stream stream);
+        void DeleteReport(string reportId);
+        void UpdateReportLastAccessTime(string reportId);
         void ClearReports(TimeSpan timeToLive);
-        Boolean TryGetFile(String fileName, Stream stream);
-        void SaveFile(String fileName, Stream stream);
-        void DeleteFile(String fileName);
-        void UpdateFileLastAccessTime(String fileName);
+        bool TryGetFile(string fileName, Stream stream);
+        void SaveFile(string fileName, Stream stream);
+        void DeleteFile(string fileName);
+        void UpdateFileLastAccessTime(string fileName);
         void ClearFiles(TimeSpan timeToLive);
     }
 }
